@@ -33,9 +33,12 @@ namespace PropellerBooter {
 
         ///<summary>Resets the Propeller chip.</summary>
         public void ResetPropeller() {
+            bool wasOpen = m_SerialPort.IsOpen;
+            if (!wasOpen) m_SerialPort.Open();
             m_SerialPort.DtrEnable = true;
             Thread.Sleep(10);
             m_SerialPort.DtrEnable = false;
+            if (!wasOpen) m_SerialPort.Close();
         }
 
         ///<summary>Reprograms the Propeller's EEPROM with the given binary file.</summary>
@@ -98,6 +101,7 @@ namespace PropellerBooter {
         private void SendProgram(byte[] programData) {
             int numLongs = ((programData.Length + 3) >> 2);
             TransmitEncodedLong((uint)numLongs);
+            Array.Resize(ref programData, numLongs << 2);
 
             for (int i = 0; i < numLongs; i++) {
                 int j = (i << 2);

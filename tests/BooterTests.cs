@@ -25,12 +25,13 @@ public class BooterTests {
     [Fact]
     public void BootFromFileLoadsRam() {
         Propeller chip = StartChip();
-        byte[] image = Image(16, 0);
+        byte[] image = Image(6, 0);
         string path = Path.GetTempFileName();
         File.WriteAllBytes(path, image);
         new Booter(chip.PortName).Boot(path);
         File.Delete(path);
         Assert.Equal(1u, chip.Command);
+        Array.Resize(ref image, 8);
         Assert.Equal(image, chip.Ram);
     }
 
