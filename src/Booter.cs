@@ -186,7 +186,7 @@ namespace PropellerBooter {
         private void TransmitEncodedLong(uint data) {
             byte[] buffer = new byte[11];
             for (int i = 0; i < 11; i++) {
-                buffer[i] = (byte)(0x92 | ((i == 10 ? 0xff : (byte)0) & 0x60) | ((data & 0x00000001) | ((data & 0x00000002) << 2) | ((data & 0x00000004) << 4)));
+                buffer[i] = (byte)(0x92 | ((i == 10 ? 0xff : 0) & 0x60) | ((data & 0x00000001) | ((data & 0x00000002) << 2) | ((data & 0x00000004) << 4)));
                 data >>= 3;
             }
             m_SerialPort.Write(buffer, 0, 11);
